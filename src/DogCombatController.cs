@@ -96,10 +96,10 @@ namespace DogSquad
                 Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, dogPed.Handle, 2);
                 Function.Call(Hash.SET_PED_COMBAT_RANGE, dogPed.Handle, 0);
 
-                // Balanced maps to 1 and every other profile to 2. DispatchDogToAttack repeats
+                // Normal maps to 1 and every other level to 2. DispatchDogToAttack repeats
                 // this mapping, so keep both in step.
                 int aggression = 2;
-                if (_config.CombatAggression == AggressionProfile.Balanced)
+                if (_config.CombatAggression == AggressionLevel.Normal)
                 {
                     aggression = 1;
                 }
@@ -150,7 +150,7 @@ namespace DogSquad
 
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, dogPed.Handle, true);
                 // Reapplied on every dispatch in case something changed it since setup.
-                Function.Call(Hash.SET_PED_COMBAT_ABILITY, dogPed.Handle, _config.CombatAggression == AggressionProfile.Balanced ? 1 : 2);
+                Function.Call(Hash.SET_PED_COMBAT_ABILITY, dogPed.Handle, _config.CombatAggression == AggressionLevel.Normal ? 1 : 2);
 
                 // Clear current task to prevent stuck locomotion (like walking in place without physically moving)
                 dogPed.Task.ClearAllImmediately();

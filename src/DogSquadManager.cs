@@ -50,7 +50,7 @@ namespace DogSquad
             _combat = combat;
             _audio = audio;
             _targetManager = targetManager;
-            State = _config.ModEnabled ? SquadState.Idle : SquadState.Disabled;
+            State = _config.ModEnabled ? SquadState.NotSpawned : SquadState.Disabled;
             _currentAttackTarget = null;
             _lastDefenseScanTime = 0;
 
@@ -92,7 +92,7 @@ namespace DogSquad
                 else
                     dog.Suspend();
             });
-            State = enabled ? (ActiveCount > 0 ? SquadState.Following : SquadState.Idle) : SquadState.Disabled;
+            State = enabled ? (ActiveCount > 0 ? SquadState.Following : SquadState.NotSpawned) : SquadState.Disabled;
             DogFeedback.Notify(_config, enabled ? "~g~Dog Mode: ENABLED~s~" : "~r~Dog Mode: DISABLED~s~");
             if (applied < count) DogFeedback.Notify(_config, "Some dog transitions failed. See DogSquad.log.");
         }
@@ -519,7 +519,7 @@ namespace DogSquad
             {
                 _playerUnavailable = false;
                 ForEachActiveDog("player returned", dog => dog.Resume(player));
-                State = ActiveCount > 0 ? SquadState.Following : SquadState.Idle;
+                State = ActiveCount > 0 ? SquadState.Following : SquadState.NotSpawned;
             }
 
             CheckAutomaticDefense(player);
@@ -623,7 +623,7 @@ namespace DogSquad
 
             // Reached after a finished regroup or attack, and while following. Fewer active dogs
             // than the configured count marks the squad as partial.
-            State = activeCount >= _config.SpawnCount ? SquadState.Following : SquadState.PartialSquad;
+            State = activeCount >= _config.SpawnCount ? SquadState.Following : SquadState.PartiallyUnavailable;
         }
 
         private void RefreshCombatIndicator()

@@ -31,6 +31,14 @@ namespace DogSquad
         Panther
     }
 
+    /// <summary>
+    /// Canine mood values for DogAudioManager.SetCanineMood, which takes a plain int.
+    /// </summary>
+    public static class AlertState
+    {
+        public const int None = 0;
+    }
+
     public enum AggressionLevel
     {
         Normal,
