@@ -45,6 +45,7 @@ namespace DogSquad
         private bool _meleeHandoffIssued;
         private bool _attackAllowsVehicles;
         private bool _lastAttackFailed;
+        private int _lastCombatBarkTime;
 
         public DogCompanion(int slotId, DogConfiguration config, DogCombatController combat, DogAudioManager audio)
         {
@@ -281,6 +282,8 @@ namespace DogSquad
                     OnTargetLost(playerPed);
                     return;
                 }
+
+                _audio.PlayCombatBark(Ped, ref _lastCombatBarkTime);
 
                 // While the engine is mid-melee, only the activity time is refreshed and no task
                 // is issued.

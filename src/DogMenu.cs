@@ -332,6 +332,15 @@ namespace DogSquad
                 }
             ));
 
+            _currentItems.Add(new MenuItem(
+                "Tactical Roar / Intimidate", "",
+                "Every pet barks and nearby civilians flee from you.",
+                () => {
+                    _squad.PerformIntimidationBark();
+                    RebuildCurrentItems();
+                }
+            ));
+
             // Shows live pets against the configured count, for example [3/8].
             string activeCountLabel = "[" + _squad.ActiveCount.ToString() + "/" + _config.SpawnCount.ToString() + "]";
             _currentItems.Add(new MenuItem(
@@ -884,6 +893,14 @@ namespace DogSquad
                     }
                 }
                 currentY += ItemHeight;
+            }
+
+            // The selected item's description, such as a loadout's status, sits in one more row below
+            // the list.
+            if (_selectedIndex < _currentItems.Count && !string.IsNullOrEmpty(_currentItems[_selectedIndex].Description))
+            {
+                DrawRect(MenuX, currentY + 0.017f, MenuWidth, ItemHeight, 20, 20, 20, 240);
+                DrawText(_currentItems[_selectedIndex].Description, 0.057f, currentY + 0.005f, 0.28f, 200, 200, 200, 255, 0, false);
             }
         }
 
