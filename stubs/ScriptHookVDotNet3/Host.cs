@@ -127,10 +127,10 @@ namespace GTA
             Game.LastInputMethod = InputMethod.GamePad;
         }
 
-        /// <summary>Moves game time on by FrameStep and raises Tick on every script.</summary>
-        public static void RunFrame()
+        /// <summary>Moves game time on (by FrameStep unless told) and raises Tick on every script.</summary>
+        public static void RunFrame(int milliseconds = FrameStep)
         {
-            Game.GameTime += FrameStep;
+            Game.GameTime += milliseconds;
             Texts.Clear();
             Marker = null;
             Game.DisabledControls.Clear();

@@ -101,9 +101,10 @@ namespace GTA
             return Add(new Ped(model, position, heading));
         }
 
+        /// <summary>Callers get no order by handle: the newest peds come first.</summary>
         public static Ped[] GetNearbyPeds(Vector3 position, float radius, params Model[] models)
         {
-            return Entities.OfType<Ped>().Where(p => p.Position.DistanceTo(position) <= radius).ToArray();
+            return Entities.OfType<Ped>().Where(p => p.Position.DistanceTo(position) <= radius).Reverse().ToArray();
         }
 
         /// <summary>The stand-in world is flat ground at height 0.</summary>
