@@ -111,10 +111,7 @@ namespace DogSquad.Tests
         public void RecallAndRegroupBringTheDogsBack()
         {
             Start(Notify + "[Squad]\nSpawnCount=8\n");
-            SpawnFromMenu();
-            Ped npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            Ped npc = SpawnAndAttack();
             Press(Keys.T);
             Assert.All(Dogs, d => Assert.True(Follows(d)));
             Assert.Null(npc.AttachedBlip);
@@ -139,10 +136,7 @@ namespace DogSquad.Tests
         public void StopAttackingReturnsAttackersToFollowAndLeavesAStayingDog()
         {
             Start();
-            SpawnFromMenu();
-            Ped npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            Ped npc = SpawnAndAttack();
             Choose("Individual Pet Controls");
             Choose("Pet 1");
             Choose("Order Stay");
@@ -192,10 +186,7 @@ namespace DogSquad.Tests
         public void IndividualControlsActOnThatDogOnly()
         {
             Start("[Squad]\nSpawnCount=3\n");
-            SpawnFromMenu();
-            Ped npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            Ped npc = SpawnAndAttack();
             List<Ped> squad = Dogs;
             Choose("Individual Pet Controls");
             Choose("Pet 2");

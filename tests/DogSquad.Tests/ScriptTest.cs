@@ -62,6 +62,16 @@ namespace DogSquad.Tests
             Choose("Spawn Pet Squad");
         }
 
+        /// <summary>Deploys the squad from the menu and sends it at a new NPC 11 m away with E.</summary>
+        protected static Ped SpawnAndAttack()
+        {
+            SpawnFromMenu();
+            Ped npc = Npc(10, 5);
+            Tick();
+            Press(Keys.E);
+            return npc;
+        }
+
         /// <summary>The selected row's title: the menu draws it dark on the highlighted bar.</summary>
         protected static string Selected =>
             Host.Texts.FirstOrDefault(t => !t.RightAligned && t.Colour[0] + t.Colour[1] + t.Colour[2] < 100)?.Text;

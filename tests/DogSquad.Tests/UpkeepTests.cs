@@ -13,10 +13,7 @@ namespace DogSquad.Tests
         public void AKilledTargetSendsTheDogsBackByRegroupOrByFollow()
         {
             Start(Notify);
-            SpawnFromMenu();
-            Ped npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            Ped npc = SpawnAndAttack();
             Host.KillPed(npc);
             Tick();
             Assert.Contains(Host.Notifications, n => n.StartsWith("~b~Regroup:"));
@@ -24,10 +21,7 @@ namespace DogSquad.Tests
 
             Host.Reset();
             Start(Notify + "[Combat]\nAutoRegroupAfterCombat=False\n");
-            SpawnFromMenu();
-            npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            npc = SpawnAndAttack();
             Host.KillPed(npc);
             Tick();
             Assert.DoesNotContain(Host.Notifications, n => n.StartsWith("~b~Regroup:"));
@@ -50,10 +44,7 @@ namespace DogSquad.Tests
         public void AttackingDogsBarkOnACooldownAndNotWithSoundOff()
         {
             Start();
-            SpawnFromMenu();
-            Ped npc = Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            SpawnAndAttack();
             Ped dog = Dogs[0];
             var times = new List<int>();
             for (int i = 0; i < 60; i++)
@@ -67,10 +58,7 @@ namespace DogSquad.Tests
 
             Host.Reset();
             Start("[Squad]\nSoundEffects=False\n");
-            SpawnFromMenu();
-            Npc(10, 5);
-            Tick();
-            Press(Keys.E);
+            SpawnAndAttack();
             Tick(20);
             Assert.DoesNotContain(Dogs, Barked);
         }
