@@ -59,14 +59,14 @@ namespace GTA
 
     public sealed class Blip
     {
+        private readonly Entity _entity;
         private bool _deleted;
 
         internal Blip(Entity entity)
         {
-            Entity = entity;
+            _entity = entity;
         }
 
-        public Entity Entity { get; private set; }
         public BlipSprite Sprite { get; set; }
         public BlipColor Color { get; set; }
         public float Scale { get; set; }
@@ -77,7 +77,7 @@ namespace GTA
         public void Delete()
         {
             _deleted = true;
-            if (Entity.AttachedBlip == this) Entity.AttachedBlip = null;
+            if (_entity.AttachedBlip == this) _entity.AttachedBlip = null;
         }
     }
 
@@ -260,17 +260,15 @@ namespace GTA
         }
 
         public int Handle { get; private set; }
-        public bool IsClosed { get; private set; }
 
         public void Close()
         {
-            IsClosed = true;
             World.CloseSequence(this);
         }
 
         public void Dispose()
         {
-            if (!IsClosed) Close();
+            Close();
         }
     }
 }

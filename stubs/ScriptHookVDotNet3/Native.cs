@@ -65,9 +65,7 @@ namespace GTA.Native
         }
 
         public static implicit operator InputArgument(int value) => new InputArgument(value);
-        public static implicit operator InputArgument(uint value) => new InputArgument(value);
         public static implicit operator InputArgument(float value) => new InputArgument(value);
-        public static implicit operator InputArgument(double value) => new InputArgument((float)value);
         public static implicit operator InputArgument(bool value) => new InputArgument(value);
         public static implicit operator InputArgument(string value) => new InputArgument(value);
 

@@ -67,7 +67,7 @@ namespace GTA
         internal static Ped PlayerPed { get; set; }
 
         /// <summary>Every ped and vehicle that exists, in order of creation.</summary>
-        public static IEnumerable<Entity> AllEntities => Entities.ToArray();
+        internal static IEnumerable<Entity> AllEntities => Entities.ToArray();
 
         internal static void Clear()
         {
