@@ -47,38 +47,34 @@ namespace GameHost
                 case "tick":
                     int frames = words.Length > 1 ? int.Parse(words[1]) : 1;
                     for (int i = 0; i < frames; i++) Host.RunFrame();
-                    break;
+                    return;
                 case "pad":
                     Host.PressControl((GTA.Control)Enum.Parse(typeof(GTA.Control), words[1], true));
-                    Host.RunFrame();
                     break;
                 case "ped":
                     Console.WriteLine("ped " + Host.AddPed(words[1], Number(words[2]), Number(words[3])).Handle);
-                    Host.RunFrame();
                     break;
                 case "move":
                     Host.MovePed(PedOf(words[1]), Number(words[2]), Number(words[3]));
-                    Host.RunFrame();
                     break;
                 case "hit":
                     Host.DamagePlayer(PedOf(words[1]));
-                    Host.RunFrame();
                     break;
                 case "kill":
                     Host.KillPed(PedOf(words[1]));
-                    Host.RunFrame();
                     break;
                 case "car":
                     Host.SetPlayerVehicle(Number(words[1]));
-                    Host.RunFrame();
                     break;
                 default:
                     Keys key = (Keys)Enum.Parse(typeof(Keys), words[0], true);
                     Host.KeyDown(key);
                     Host.RunFrame();
                     Host.KeyUp(key);
-                    break;
+                    return;
             }
+            // Every change to the world is followed by one frame, so the script sees it.
+            Host.RunFrame();
         }
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

@@ -48,7 +48,6 @@ namespace GTA
         /// <summary>The marker drawn in the last frame, if any.</summary>
         public static Vector3? Marker { get; internal set; }
 
-        public static IList<Script> Scripts => RunningScripts.AsReadOnly();
         public static Ped Player => World.PlayerPed;
         public static IEnumerable<Ped> Peds => World.AllEntities.OfType<Ped>();
 
