@@ -177,9 +177,9 @@ namespace DogSquad
 
         public void Suspend()
         {
-            // Unspawned is never stored as the resume state. Resume only tells Staying apart from
-            // everything else.
-            if (State != CompanionState.Unspawned)
+            // Unspawned and Suspended are never stored as the resume state, so a second Suspend
+            // keeps the first one's. Resume only tells Staying apart from everything else.
+            if (State != CompanionState.Unspawned && State != CompanionState.Suspended)
             {
                 _resumeState = State;
             }

@@ -86,6 +86,19 @@ namespace DogSquad.Tests
             Assert.All(Dogs, d => Assert.Null(d.TaskName));
             Press(Keys.Enter);
             Assert.All(Dogs, d => Assert.True(Follows(d)));
+
+            Press(Keys.F11);
+            Choose("Individual Pet Controls");
+            Choose("Pet 1");
+            Choose("Order Stay");
+            Press(Keys.F11);
+            Host.KillPed(Host.Player);
+            Tick();
+            Press(Keys.Enter);
+            Press(Keys.Enter);
+            Host.Player.Health = 200;
+            Tick();
+            Assert.Equal("StandStill", Dogs[0].TaskName);
         }
 
         [Fact]
