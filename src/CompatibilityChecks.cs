@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using GTA;
-using GTA.Native;
 
 namespace DogSquad
 {

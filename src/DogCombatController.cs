@@ -1,6 +1,5 @@
 using System;
 using GTA;
-using GTA.Math;
 using GTA.Native;
 
 namespace DogSquad

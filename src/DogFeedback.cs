@@ -1,4 +1,3 @@
-using GTA;
 using GTA.UI;
 
 namespace DogSquad

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using GTA;
 using GTA.Math;
 using GTA.Native;

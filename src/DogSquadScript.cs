@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GTA;
-using GTA.Native;
-using GTA.Math;
-using GTA.UI;
-using GTAPed = GTA.Ped;
-using GTAVector3 = GTA.Math.Vector3;
-using SDKeys = System.Windows.Forms.Keys;
-using IOPath = System.IO.Path;
-using IODirectory = System.IO.Directory;
-using IOFile = System.IO.File;
+using System.Windows.Forms;
 
 namespace DogSquad
 {
@@ -24,7 +16,7 @@ namespace DogSquad
         private readonly DogSquadManager _squadManager;
         private readonly DogMenu _menu;
 
-        private readonly HashSet<SDKeys> _heldKeys = new HashSet<SDKeys>();
+        private readonly HashSet<Keys> _heldKeys = new HashSet<Keys>();
 
         /// <summary>
         /// If construction throws before the event subscriptions, no handlers are attached and the
@@ -79,7 +71,7 @@ namespace DogSquad
             }
         }
 
-        private void OnKeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
+        private void OnKeyDown(object sender, KeyEventArgs e)
         {
             try
             {
@@ -97,7 +89,7 @@ namespace DogSquad
 
                 // E and T skip the menu, so attack and recall still work while it is open. Every
                 // other key, including the toggle key, goes to the menu.
-                if (_menu.IsOpen && e.KeyCode != SDKeys.E && e.KeyCode != SDKeys.T)
+                if (_menu.IsOpen && e.KeyCode != Keys.E && e.KeyCode != Keys.T)
                 {
                     _menu.HandleKeyDown(e.KeyCode);
                     return;
@@ -112,13 +104,13 @@ namespace DogSquad
                 if (!_config.ModEnabled) return;
 
                 // E always attacks, alongside whatever key is configured.
-                if (e.KeyCode == _config.QuickAttackKey || e.KeyCode == SDKeys.E)
+                if (e.KeyCode == _config.QuickAttackKey || e.KeyCode == Keys.E)
                 {
                     HandleQuickAttack();
                     return;
                 }
 
-                if (e.KeyCode == _config.QuickRecallKey || e.KeyCode == SDKeys.T)
+                if (e.KeyCode == _config.QuickRecallKey || e.KeyCode == Keys.T)
                 {
                     HandleQuickRecall();
                     return;
@@ -130,7 +122,7 @@ namespace DogSquad
             }
         }
 
-        private void OnKeyUp(object sender, System.Windows.Forms.KeyEventArgs e)
+        private void OnKeyUp(object sender, KeyEventArgs e)
         {
             _heldKeys.Remove(e.KeyCode);
         }
