@@ -851,7 +851,7 @@ namespace DogSquad
             DrawText("EIGHT LOYAL COMPANIONS", 0.058f, currentY + 0.045f, 0.28f, 240, 160, 20, 255, 0, false);
 
             currentY += HeaderHeight;
-            DrawRect(MenuX, currentY + 0.016f, MenuWidth, SubheaderHeight, MaxVisibleItems, MaxVisibleItems, MaxVisibleItems, 240);
+            DrawRect(MenuX, currentY + 0.016f, MenuWidth, SubheaderHeight, 10, 10, 10, 240);
 
             string screenTitle = GetScreenTitle();
             // The counter is 1-based and reads "1 / 0" on an empty screen.
