@@ -374,9 +374,9 @@ namespace DogSquad
 
         private void BuildSquadLoadouts()
         {
-            SquadLoadout @ignored;
+            SquadLoadout ignored;
             string summary;
-            bool populated = _loadouts.TryRead(_loadoutSlot, out @ignored, out summary);
+            bool populated = _loadouts.TryRead(_loadoutSlot, out ignored, out summary);
             // Empty and unreadable are told apart only by the " is empty." text in TryRead's
             // summary, so changing that message turns empty slots into "Unreadable".
             string slotState = populated ? "Saved" : (summary.Contains(" is empty.") ? "Empty" : "Unreadable");
