@@ -20,7 +20,6 @@ namespace DogSquad
         private int _lastNavActionTime;
         private int _loadoutSlot = 1;
         private string _loadoutStatus = "";
-        private const int LoadoutSlotCount = 10;
 
         private MenuScreen _currentScreen;
         private readonly Stack<MenuScreen> _screenHistory;
@@ -384,11 +383,11 @@ namespace DogSquad
             string status = string.IsNullOrEmpty(_loadoutStatus) ? "" : (_loadoutStatus + " ");
 
             _currentItems.Add(new MenuItem(
-                "Saved Loadout Slot", "[ < " + _loadoutSlot.ToString() + " / " + LoadoutSlotCount.ToString() + " > ]",
+                "Saved Loadout Slot", "[ < " + _loadoutSlot.ToString() + " / " + SquadLoadoutStore.SlotCapacity.ToString() + " > ]",
                 "Slot " + _loadoutSlot.ToString() + ": " + slotState + ". Left/Right changes slot.",
                 null,
-                () => { _loadoutSlot = _loadoutSlot <= 1 ? LoadoutSlotCount : _loadoutSlot - 1; _loadoutStatus = ""; RebuildCurrentItems(); },
-                () => { _loadoutSlot = (_loadoutSlot % LoadoutSlotCount) + 1; _loadoutStatus = ""; RebuildCurrentItems(); }
+                () => { _loadoutSlot = _loadoutSlot <= 1 ? SquadLoadoutStore.SlotCapacity : _loadoutSlot - 1; _loadoutStatus = ""; RebuildCurrentItems(); },
+                () => { _loadoutSlot = (_loadoutSlot % SquadLoadoutStore.SlotCapacity) + 1; _loadoutStatus = ""; RebuildCurrentItems(); }
             ));
             _currentItems.Add(new MenuItem(
                 populated ? "Saved Current Composition" : "Save Current Composition",
