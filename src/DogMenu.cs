@@ -292,12 +292,12 @@ namespace DogSquad
                 () => {
                     _config.SpawnCount--;
                     // The quantity wraps within 1 to 8, so 1 goes to 8 and 8 goes to 1.
-                    if (_config.SpawnCount < 1) _config.SpawnCount = 8;
+                    if (_config.SpawnCount < 1) _config.SpawnCount = DogSquadManager.MaxSquadCapacity;
                     RebuildCurrentItems();
                 },
                 () => {
                     _config.SpawnCount++;
-                    if (_config.SpawnCount > 8) _config.SpawnCount = 1;
+                    if (_config.SpawnCount > DogSquadManager.MaxSquadCapacity) _config.SpawnCount = 1;
                     RebuildCurrentItems();
                 }
             ));
@@ -423,7 +423,7 @@ namespace DogSquad
 
         private void BuildIndividualDogSelect()
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < DogSquadManager.MaxSquadCapacity; i++)
             {
                 // The loop variable is copied because a for-loop variable is shared by all
                 // closures. Without the copy, every item would open the slot after the last one.
@@ -596,7 +596,7 @@ namespace DogSquad
             // SavedComposition value.
             if (!_config.UseSavedComposition)
             {
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < DogSquadManager.MaxSquadCapacity; s++)
                 {
                     string currentModel = _squad.GetModelNameForSlot(s);
                     foreach (var animal in NativeAnimalCatalog.All)
@@ -625,9 +625,9 @@ namespace DogSquad
             _currentItems.Add(new MenuItem(
                 "Default Spawn Count", "[ < " + _config.SpawnCount.ToString() + " > ]",
                 "Set default number of pets spawned (1 to 8).",
-                () => { _config.SpawnCount++; if (_config.SpawnCount > 8) _config.SpawnCount = 1; RebuildCurrentItems(); },
-                () => { _config.SpawnCount--; if (_config.SpawnCount < 1) _config.SpawnCount = 8; RebuildCurrentItems(); },
-                () => { _config.SpawnCount++; if (_config.SpawnCount > 8) _config.SpawnCount = 1; RebuildCurrentItems(); }
+                () => { _config.SpawnCount++; if (_config.SpawnCount > DogSquadManager.MaxSquadCapacity) _config.SpawnCount = 1; RebuildCurrentItems(); },
+                () => { _config.SpawnCount--; if (_config.SpawnCount < 1) _config.SpawnCount = DogSquadManager.MaxSquadCapacity; RebuildCurrentItems(); },
+                () => { _config.SpawnCount++; if (_config.SpawnCount > DogSquadManager.MaxSquadCapacity) _config.SpawnCount = 1; RebuildCurrentItems(); }
             ));
 
             // Breed labels are shown with "Pets" in place of "Dogs".
@@ -687,7 +687,7 @@ namespace DogSquad
                 () => {
                     _config.DogProtection = !_config.DogProtection;
                     // Only pets that are active now get the new protection values here.
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < DogSquadManager.MaxSquadCapacity; i++)
                     {
                         DogCompanion d = _squad.GetDog(i);
                         if (d != null && d.IsActive)
