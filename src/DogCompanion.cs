@@ -140,7 +140,7 @@ namespace DogSquad
             _attackAllowsVehicles = allowVehicleTarget;
             // A dog already within 1.8 m of an on-foot target counts as handed off. Update then
             // issues no close-range task until 2.5 s pass with no melee activity.
-            _meleeHandoffIssued = !targetPed.IsInVehicle() && Ped.Position.DistanceTo(targetPed.Position) <= 1.8f;
+            _meleeHandoffIssued = !targetPed.IsInVehicle() && Ped.Position.DistanceTo(targetPed.Position) <= DogCombatController.MeleeEngagementDistance;
             _lastMeleeAttemptTime = Game.GameTime;
             _lastMeleeActivityTime = Game.GameTime;
             ResetMovementWatch();
@@ -298,7 +298,7 @@ namespace DogSquad
                 // Issue a close-range attack task when near a target on foot. It is only
                 // re-issued after 2.5 s without any melee activity, so the engine's melee
                 // AI is not interrupted mid-swing.
-                else if (!Ped.IsRagdoll && !Ped.IsInAir && !t.IsInVehicle() && distToTarget <= 1.8f)
+                else if (!Ped.IsRagdoll && !Ped.IsInAir && !t.IsInVehicle() && distToTarget <= DogCombatController.MeleeEngagementDistance)
                 {
                     // Both clocks must be 2.5 s old. Example: an attempt at 10000 and a swing seen
                     // at 11000 allow the next hand-off no earlier than 13500.
