@@ -287,10 +287,10 @@ namespace DogSquad
 
                 // While the engine is mid-melee, only the activity time is refreshed and no task
                 // is issued.
-                var combatHandlingLatch = Function.Call<bool>(Hash.IS_PED_PERFORMING_MELEE_ACTION, Ped.Handle);
+                var performingMelee = Function.Call<bool>(Hash.IS_PED_PERFORMING_MELEE_ACTION, Ped.Handle);
                 float distToTarget = Ped.Position.DistanceTo(t.Position);
 
-                if (combatHandlingLatch)
+                if (performingMelee)
                 {
                     _lastMeleeActivityTime = Game.GameTime;
                     _meleeHandoffIssued = true;
