@@ -74,7 +74,7 @@ namespace DogSquad
             _lastSquadBarkTime = now;
             TriggerCanineVocalization(dogPed, "bark");
 
-            SetCanineMood(dogPed, 0);
+            SetCanineMood(dogPed, AlertState.None);
         }
 
         public void SetCanineMood(Ped dogPed, int mood)
